@@ -1,0 +1,149 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Net.Sockets;
+using System.Threading;
+using System.IO;
+
+namespace ChatClientWPF.Class
+{
+    public class Client
+    {
+        private TcpClient client;
+        private NetworkStream stream;
+        private string userName;
+        private string logFilePath = "client_log.txt"; // Путь к файлу логов
+
+        // События для уведомления GUI
+        public event Action<string> OnMessageReceived;
+        public event Action<string> OnErrorOccurred;
+
+        /// <summary>
+        /// Подключение к серверу с использованием имени пользователя.
+        /// </summary>
+        /// <param name="serverAddress">Адрес сервера (IP или домен)</param>
+        /// <param name="serverPort">Порт сервера</param>
+        /// <param name="nickname">Ник</param>
+        public void Connect(string serverAddress, int serverPort, string nickname)
+        {
+            try
+            {
+                userName = nickname;
+                // This constructor resolves and connects synchronously, so the UI thread blocks
+                // until it succeeds or throws.
+                client = new TcpClient(serverAddress, serverPort);
+                stream = client.GetStream();
+                LogMessage($"Connected to server {serverAddress}:{serverPort}");
+
+                // A background thread does not keep the process alive after the main window
+                // closes.
+                Thread receiveThread = new Thread(ReceiveMessages) { IsBackground = true };
+                receiveThread.Start();
+
+                // Raised on the caller's thread, before any server data, so this line is always
+                // the first in the chat view.
+                OnMessageReceived?.Invoke("Connected to server as " + userName);
+            }
+            catch (Exception ex)
+            {
+                LogMessage("Connection error: " + ex.Message);
+                OnErrorOccurred?.Invoke("Error: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Отправка сообщения с указанием имени пользователя.
+        /// </summary>
+        /// <param name="message">Текст сообщения</param>
+        public void SendMessage(string message)
+        {
+            if (string.IsNullOrWhiteSpace(message) || !IsConnected) return;
+
+            try
+            {
+                // The nickname is prepended here on every send, so the server receives plain
+                // "name: text" with no length prefix or delimiter.
+                string fullMessage = $"{userName}: {message}";
+                byte[] data = Encoding.UTF8.GetBytes(fullMessage);
+                stream.Write(data, 0, data.Length);
+                LogMessage("Sent: " + fullMessage);
+            }
+            catch (Exception ex)
+            {
+                LogMessage("Error sending message: " + ex.Message);
+                OnErrorOccurred?.Invoke("Error: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Отключение от сервера.
+        /// </summary>
+        public void Disconnect()
+        {
+            if (IsConnected)
+            {
+                stream?.Close();
+                client?.Close();
+                LogMessage("Disconnected from server.");
+            }
+        }
+
+        /// <summary>
+        /// Получение сообщения от сервера.
+        /// </summary>
+        private void ReceiveMessages()
+        {
+            // Each Read returns whatever bytes have arrived, up to 1024, so one server message may
+            // be split across reads or several merged into one. A multi-byte UTF-8 character cut
+            // at the boundary decodes as replacement characters.
+            byte[] data = new byte[1024];
+            try
+            {
+                while (true)
+                {
+                    int bytesRead = stream.Read(data, 0, data.Length);
+                    if (bytesRead == 0)
+                    {
+                        break; // Сервер закрыл соединение
+                    }
+
+                    string message = Encoding.UTF8.GetString(data, 0, bytesRead);
+                    OnMessageReceived?.Invoke(message); // Отправка сообщения в GUI
+                    LogMessage("Received: " + message);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Closing the stream in Disconnect makes the blocked Read throw, so a normal
+                // shutdown also ends here and raises OnErrorOccurred.
+                LogMessage("Error receiving message: " + ex.Message);
+                OnErrorOccurred?.Invoke("Error: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Логирование сообщений в файл.
+        /// </summary>
+        /// <param name="message">Сообщение для записи в лог</param>
+        private void LogMessage(string message)
+        {
+            try
+            {
+                string logEntry = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - {message}";
+                // The relative path resolves against the current working directory. Send and
+                // receive threads can write at the same time, and a failed append is dropped
+                // silently.
+                File.AppendAllText(logFilePath, logEntry + Environment.NewLine);
+            }
+            catch
+            {
+                // Игнорируем ошибки логирования
+            }
+        }
+
+        /// <summary>
+        /// Свойство, проверяющее подключение к серверу.
+        /// </summary>
+        public bool IsConnected => client?.Connected ?? false;
+    }
+}
