@@ -1,5 +1,6 @@
 using ChatClientWPF.Class;
 using System;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Input;
 
@@ -35,7 +36,7 @@ namespace ChatClientWPF
             }
 
             // Подключаемся к серверу с выбранным никнеймом
-            client.Connect("203.0.113.10", 8080, nicknameWindow.Nickname);
+            client.Connect(ConfigurationManager.AppSettings["ServerAddress"], 8080, nicknameWindow.Nickname);
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace ChatClientWPF.Class
                 // A background thread does not keep the process alive after the main window
                 // closes.
                 Thread receiveThread = new Thread(ReceiveMessages) { IsBackground = true };
-                receiveThread.Start();
+                receiveThread.Start(stream);
 
                 // Raised on the caller's thread, before any server data, so this line is always
                 // the first in the chat view.
@@ -82,7 +82,11 @@ namespace ChatClientWPF.Class
         {
             if (IsConnected)
             {
-                stream?.Close();
+                // The field is cleared first, so the receive thread knows its stream was closed
+                // on purpose.
+                NetworkStream closing = stream;
+                stream = null;
+                closing.Close();
                 client?.Close();
                 LogMessage("Disconnected from server.");
             }
@@ -91,12 +95,15 @@ namespace ChatClientWPF.Class
         /// <summary>
         /// Получение сообщения от сервера.
         /// </summary>
-        private void ReceiveMessages()
+        private void ReceiveMessages(object connection)
         {
             // Each Read returns whatever bytes have arrived, up to 1024, so one server message may
-            // be split across reads or several merged into one. A multi-byte UTF-8 character cut
-            // at the boundary decodes as replacement characters.
+            // be split across reads or several merged into one. The decoder keeps the first bytes
+            // of a multi-byte UTF-8 character cut at the boundary for the next Read.
+            NetworkStream stream = (NetworkStream)connection;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             byte[] data = new byte[1024];
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(data.Length)];
             try
             {
                 while (true)
@@ -107,15 +114,16 @@ namespace ChatClientWPF.Class
                         break; // Сервер закрыл соединение
                     }
 
-                    string message = Encoding.UTF8.GetString(data, 0, bytesRead);
+                    string message = new string(chars, 0, decoder.GetChars(data, 0, bytesRead, chars, 0));
                     OnMessageReceived?.Invoke(message); // Отправка сообщения в GUI
                     LogMessage("Received: " + message);
                 }
             }
             catch (Exception ex)
             {
-                // Closing the stream in Disconnect makes the blocked Read throw, so a normal
-                // shutdown also ends here and raises OnErrorOccurred.
+                // Closing the stream in Disconnect makes the blocked Read throw; that shutdown ends
+                // quietly, and only a connection that breaks on its own is reported.
+                if (stream != this.stream) return;
                 LogMessage("Error receiving message: " + ex.Message);
                 OnErrorOccurred?.Invoke("Error: " + ex.Message);
             }
