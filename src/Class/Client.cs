@@ -86,7 +86,7 @@ namespace ChatClientWPF.Class
                 // on purpose.
                 NetworkStream closing = stream;
                 stream = null;
-                closing.Close();
+                closing?.Close();
                 client?.Close();
                 LogMessage("Disconnected from server.");
             }
