@@ -67,41 +67,39 @@ public class ClientTests
         client.SendMessage("   ");
         client.SendMessage("hello");
 
-        byte[] expected = Encoding.UTF8.GetBytes("alice: hello");
+        byte[] expected = Encoding.UTF8.GetBytes("alice: hello\n");
         var data = new byte[expected.Length];
         for (int read = 0; read < data.Length;)
             read += server.Read(data, read, data.Length - read);
-        Assert.Equal("alice: hello", Encoding.UTF8.GetString(data));
+        Assert.Equal("alice: hello\n", Encoding.UTF8.GetString(data));
         Assert.Contains(" - Sent: alice: hello", File.ReadAllText("client_log.txt").Substring(logged));
     }
 
     [Fact]
-    public void Receive_PassesServerBytesOn()
+    public void Receive_PassesEachLineOnAlone()
     {
         NetworkStream server = ConnectAsAlice();
         Next(messages);
 
-        server.Write(Encoding.UTF8.GetBytes("bob: hi"));
+        server.Write(Encoding.UTF8.GetBytes("bob: hi\ncarol: yo\n"));
         Assert.Equal("bob: hi", Next(messages));
+        Assert.Equal("carol: yo", Next(messages));
     }
 
     [Fact]
-    public void Receive_KeepsCharacterCutAtReadBoundaryWhole()
+    public void Receive_KeepsLongMessageAndCharacterCutAtReadBoundaryWhole()
     {
         NetworkStream server = ConnectAsAlice();
         Next(messages);
         string sent = "bob: " + new string('ж', 600);
-        byte[] bytes = Encoding.UTF8.GetBytes(sent);
+        byte[] bytes = Encoding.UTF8.GetBytes(sent + "\n");
 
         // Byte 1024 falls inside a two-byte 'ж', so the first read ends mid-character.
         server.Write(bytes, 0, 1024);
         Thread.Sleep(100);
         server.Write(bytes, 1024, bytes.Length - 1024);
 
-        string joined = "";
-        while (joined.Length < sent.Length)
-            joined += Next(messages);
-        Assert.Equal(sent, joined);
+        Assert.Equal(sent, Next(messages));
     }
 
     [Fact]

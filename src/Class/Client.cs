@@ -61,10 +61,10 @@ namespace ChatClientWPF.Class
 
             try
             {
-                // The nickname is prepended here on every send, so the server receives plain
-                // "name: text" with no length prefix or delimiter.
+                // The nickname is prepended here on every send, and a newline marks where the
+                // message ends, so the server receives "name: text\n".
                 string fullMessage = $"{userName}: {message}";
-                byte[] data = Encoding.UTF8.GetBytes(fullMessage);
+                byte[] data = Encoding.UTF8.GetBytes(fullMessage + "\n");
                 stream.Write(data, 0, data.Length);
                 LogMessage("Sent: " + fullMessage);
             }
@@ -80,7 +80,9 @@ namespace ChatClientWPF.Class
         /// </summary>
         public void Disconnect()
         {
-            if (IsConnected)
+            // Checks client rather than IsConnected, which turns false once a send or read has
+            // failed, so the socket of a broken connection is still closed.
+            if (client != null)
             {
                 // The field is cleared first, so the receive thread knows its stream was closed
                 // on purpose.
@@ -98,12 +100,14 @@ namespace ChatClientWPF.Class
         private void ReceiveMessages(object connection)
         {
             // Each Read returns whatever bytes have arrived, up to 1024, so one server message may
-            // be split across reads or several merged into one. The decoder keeps the first bytes
-            // of a multi-byte UTF-8 character cut at the boundary for the next Read.
+            // be split across reads or several merged into one. The text is gathered in pending
+            // and each message is passed on once its newline has arrived. The decoder keeps the
+            // first bytes of a multi-byte UTF-8 character cut at the boundary for the next Read.
             NetworkStream stream = (NetworkStream)connection;
             Decoder decoder = Encoding.UTF8.GetDecoder();
             byte[] data = new byte[1024];
             char[] chars = new char[Encoding.UTF8.GetMaxCharCount(data.Length)];
+            string pending = "";
             try
             {
                 while (true)
@@ -114,9 +118,15 @@ namespace ChatClientWPF.Class
                         break; // Сервер закрыл соединение
                     }
 
-                    string message = new string(chars, 0, decoder.GetChars(data, 0, bytesRead, chars, 0));
-                    OnMessageReceived?.Invoke(message); // Отправка сообщения в GUI
-                    LogMessage("Received: " + message);
+                    pending += new string(chars, 0, decoder.GetChars(data, 0, bytesRead, chars, 0));
+                    int end;
+                    while ((end = pending.IndexOf('\n')) >= 0)
+                    {
+                        string message = pending.Substring(0, end);
+                        pending = pending.Substring(end + 1);
+                        OnMessageReceived?.Invoke(message); // Отправка сообщения в GUI
+                        LogMessage("Received: " + message);
+                    }
                 }
             }
             catch (Exception ex)
