@@ -89,7 +89,7 @@ namespace ChatClientWPF.Class
                 NetworkStream closing = stream;
                 stream = null;
                 closing?.Close();
-                client?.Close();
+                client.Close();
                 LogMessage("Disconnected from server.");
             }
         }
